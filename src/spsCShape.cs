@@ -61,6 +61,16 @@ namespace spsCShape
         }
 
         /// <summary>
+        /// Loads the item's role assignments with their members, then joins their login names as
+        /// GetRoleUserIdAssignment does.
+        /// </summary>
+        public static string GetRoleAssignment(ClientContext ctx, ListItem item) {
+            ctx.Load(item.RoleAssignments, roles => roles.Include(role => role.Member));
+            ctx.ExecuteQuery();
+            return GetRoleUserIdAssignment(item);
+        }
+
+        /// <summary>
         /// Joins member login names with "^", e.g. members a and b give "a^b"; no assignments give
         /// "".
         /// </summary>
