@@ -30,9 +30,9 @@ namespace Microsoft.SharePoint.Client
             XElement site = XElement.Load(url);
             foreach (ListItemCollection coll in pending) {
                 XElement eq = XElement.Parse(coll.Query.ViewXml).Descendants("Eq").Single();
-                string field = (string)eq.Element("FieldRef").Attribute("Name");
+                string field = (string)eq.Element("FieldRef").Attribute("Name"), value = eq.Element("Value").Value;
                 XElement list = site.Elements("List").Single(l => new Guid((string)l.Attribute("Id")) == coll.ListId);
-                coll.AddRange(list.Elements("Item").Where(i => (string)i.Attribute(field) == eq.Element("Value").Value)
+                coll.AddRange(list.Elements("Item").Where(i => (string)i.Attribute(field) == value)
                     .Select(i => new ListItem { RoleAssignments = new RoleAssignmentCollection(i.Elements("RoleAssignment")
                         .Select(r => new RoleAssignment { Member = new Principal { LoginName = (string)r.Attribute("LoginName") } })) }));
             }
