@@ -4,6 +4,7 @@ using System.Net;
 using System.Text;
 using Microsoft.Win32;
 using System.IO;
+using System.Linq;
 using System.Security;
 using System.Security.Principal;
 using log4net;
@@ -113,7 +114,8 @@ namespace spsCShape
                 Console.Write(Convert.ToBase64String(Encoding.UTF8.GetBytes(result)));
             }
             else {
-                logger.Error((Object)("missing parameters: " + string.Join(", ", args) + "\n   Usage: spsCShape.exe [domain] [userName] [password] [url] [listGuid] [guid]"));
+                // The third argument, the password, is left out of this log line.
+                logger.Error((Object)("missing parameters: " + string.Join(", ", args.Where((arg, i) => i != 2)) + "\n   Usage: spsCShape.exe [domain] [userName] [password] [url] [listGuid] [guid]"));
                 Console.Write(""); // don't return null, as this will cause GUI popup dialog
             }
         }

@@ -33,8 +33,12 @@ namespace spsCShape
         }
 
         [Fact]
-        public void MainWithFewerThanSixArgumentsPrintsNothing() {
+        public void MainWithFewerThanSixArgumentsPrintsNothingAndLogsNoPassword() {
+            MemoryAppender memory = new MemoryAppender();
+            BasicConfigurator.Configure(memory);
             Assert.Equal("", RunMain("CONTOSO", "alice", "secret", "site.xml", ListGuid));
+            Assert.Contains("missing parameters: CONTOSO, alice, site.xml, " + ListGuid, memory.GetEvents()[0].RenderedMessage);
+            Assert.DoesNotContain("secret", memory.GetEvents()[0].RenderedMessage);
         }
 
         [Fact]
