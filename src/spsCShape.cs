@@ -54,7 +54,7 @@ namespace spsCShape
             {
                 // The password is left out of this log line; only the other inputs are logged for
                 // diagnosis.
-                logger.Error((Object)(e + "\n   domain: " + domain + ", userName: " + userName + ", url: " + url + ", listGuid: " + listGuid + ", guid: " + guid));
+                logger.Error(e + "\n   domain: " + domain + ", userName: " + userName + ", url: " + url + ", listGuid: " + listGuid + ", guid: " + guid);
                 // Every failure yields an empty string, so Main prints nothing rather than an
                 // error.
                 return "";
@@ -115,7 +115,7 @@ namespace spsCShape
             }
             else {
                 // The third argument, the password, is left out of this log line.
-                logger.Error((Object)("missing parameters: " + string.Join(", ", args.Where((arg, i) => i != 2)) + "\n   Usage: spsCShape.exe [domain] [userName] [password] [url] [listGuid] [guid]"));
+                logger.Error("missing parameters: " + string.Join(", ", args.Where((arg, i) => i != 2)) + "\n   Usage: spsCShape.exe [domain] [userName] [password] [url] [listGuid] [guid]");
                 Console.Write(""); // don't return null, as this will cause GUI popup dialog
             }
         }
