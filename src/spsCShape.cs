@@ -77,15 +77,14 @@ namespace spsCShape
         /// </summary>
         public static string GetRoleUserIdAssignment(ListItem item) {
             StringBuilder roleBuilder = new StringBuilder();
-            RoleAssignmentCollection spAccessControlEntryCollection = item.RoleAssignments;
             bool firstIteration = true;
-            foreach (RoleAssignment spAccessControlEntry in spAccessControlEntryCollection)
+            foreach (RoleAssignment roleAssignment in item.RoleAssignments)
             {
                 if (!firstIteration)
                 {
                     roleBuilder.Append("^");
                 }
-                roleBuilder.Append(spAccessControlEntry.Member.LoginName);
+                roleBuilder.Append(roleAssignment.Member.LoginName);
                 firstIteration = false;
             }
             return roleBuilder.ToString();
